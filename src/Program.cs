@@ -67,6 +67,12 @@ namespace Client
 
             while (ClientUser.Instance.GetUserData().currentRoom != 0)
             {
+                // Off Windows, ReadLine starts by asking the terminal where the cursor is; a pause
+                // lets the listener print what just arrived (such as the echo of the line just
+                // sent) first, so the answer is not overtaken by that print.
+                if (Environment.OSVersion.Platform != PlatformID.Win32NT)
+                    System.Threading.Thread.Sleep(200);
+
                 //Get text
                 string inputString = Console.ReadLine();
 
@@ -434,7 +440,17 @@ namespace Client
         {
             //handle the closing of the client
             handler += new EventHandler(Handler);
-            SetConsoleCtrlHandler(handler, true);
+            if (Environment.OSVersion.Platform == PlatformID.Win32NT)
+                SetConsoleCtrlHandler(handler, true);
+            else
+                Console.CancelKeyPress += (sender, e) => Handler(CtrlType.CTRL_C_EVENT);
+
+            //Client.exe HOST PORT points the client at a server
+            if (args.Length > 1)
+            {
+                RemoteSettings.remoteHostName = args[0];
+                RemoteSettings.serverPort = int.Parse(args[1]);
+            }
 
 
             client = new Client();

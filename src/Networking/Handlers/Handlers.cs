@@ -40,7 +40,8 @@ namespace Client.Networking.Handlers
             {
                 int wrapsThisColumn = 0;
                 int length = columns[i].Length;
-                while (length > Console.BufferWidth)
+                // Without a console Mono reports a zero width, and nothing wraps.
+                while (Console.BufferWidth > 0 && length > Console.BufferWidth)
                 {
                     length -= Console.BufferWidth;
                     wrapsThisColumn++;
@@ -68,7 +69,25 @@ namespace Client.Networking.Handlers
 
             // Shifts the input block down by the message height so the message can be written
             // where it was.
-            Console.MoveBufferArea(0, oldTop - (changeLines - 1), Console.BufferWidth, changeLines, 0, oldTop + 1 - (changeLines - 1) + (newBottom - 1));
+            if (Environment.OSVersion.Platform == PlatformID.Win32NT)
+            {
+                Console.MoveBufferArea(0, oldTop - (changeLines - 1), Console.BufferWidth, changeLines, 0, oldTop + 1 - (changeLines - 1) + (newBottom - 1));
+            }
+            else
+            {
+                // A terminal has no MoveBufferArea and its buffer is only the window: where the
+                // moved block would pass the bottom, the screen scrolls up first; then inserting
+                // newBottom blank lines (ESC [ n L) at the block's top row moves it down.
+                int overflow = oldTop + newBottom - (Console.WindowHeight - 1);
+                if (overflow > 0)
+                {
+                    Console.SetCursorPosition(0, Console.WindowHeight - 1);
+                    Console.Write(new string('\n', overflow));
+                    oldTop -= overflow;
+                }
+                Console.SetCursorPosition(0, oldTop - (changeLines - 1));
+                Console.Write("\u001b[" + newBottom + "L");
+            }
 
             Console.SetCursorPosition(0, oldTop - (changeLines - 1));
             Console.WriteLine(outputString);
@@ -76,7 +95,7 @@ namespace Client.Networking.Handlers
             Program.client.SetLastMessageLineBottom(oldTop - (changeLines - 1) + (newBottom - 1));
 
             //move back the cursor to its old position before
-            Console.SetCursorPosition(oldLeft, Program.client.GetLastMessageLineBottom() + 1 + (changeLines - 1) + (newBottom - 1));
+            Console.SetCursorPosition(oldLeft, Program.client.GetLastMessageLineBottom() + 1 + (changeLines - 1));
         }
     }
 
