@@ -86,9 +86,9 @@ namespace Client.Networking
             }
             // TrimEnd drops the zero padding of the fixed buffer before JSON parsing.
             var packageProcessString = Encoding.ASCII.GetString(receiveBytes).TrimEnd('\0'); //As we know receiveBytes is binary type, we make it to a string
-            // The type is told by searching for "Response" in the JSON, so a chat message holding
-            // that word also matches.
-            if (packageProcessString.Contains("Response")) //If the message is of type "Respones" we process it as such.
+            // The type is told by searching for the field name "Resonse" in the JSON, so a chat
+            // message holding that word also matches.
+            if (packageProcessString.Contains("Resonse")) //If the message is of type "Respones" we process it as such.
             {
                 m_connection.Receive(receiveBytes, SocketFlags.None);
                 var returnValuePackage = JsonConvert.DeserializeObject<RespondingPackage>(packageProcessString);
