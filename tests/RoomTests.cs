@@ -4,6 +4,7 @@ using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using System.Threading;
 using Client.Networking;
 using Client.Networking.Handlers;
 using Client.Networking.Packages;
@@ -66,6 +67,45 @@ namespace Client.Tests
             return id;
         }
 
+        /// <summary>
+        /// A second user, Bob, joins the room from a socket of his own.
+        /// </summary>
+        private static UdpClient JoinAsBob(uint id)
+        {
+            var other = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
+            other.Client.ReceiveTimeout = 5000;
+            var join = new CommandingPackage()
+            {
+                Command = RequestCommands.Connect_To_Room,
+                requesterUser = new User() { displayName = "Bob" }
+            };
+            join.Parameters.Add(ParameterKeyNames.ID, id);
+            byte[] joinBytes = Encoding.ASCII.GetBytes(JsonConvert.SerializeObject(join));
+            other.Send(joinBytes, joinBytes.Length, "127.0.0.1", RemoteSettings.serverPort);
+            IPEndPoint from = null;
+            Assert.Equal(RespondingStatuses.Successful, JsonConvert.DeserializeObject<RespondingPackage>(Encoding.ASCII.GetString(other.Receive(ref from))).Resonse);
+            return other;
+        }
+
+        /// <summary>
+        /// Bob says something in the room, and waits for the server's copy so the relay to Anna
+        /// has gone out.
+        /// </summary>
+        private static void ChatAsBob(UdpClient other, uint id, string message)
+        {
+            var chat = new CommandingPackage()
+            {
+                Command = RequestCommands.Print_Chat,
+                commandRelay = RelayTarget.Everyone_In_Room,
+                requesterUser = new User() { displayName = "Bob", currentRoom = id }
+            };
+            chat.Parameters.Add(ParameterKeyNames.Chatting_Message, message);
+            byte[] chatBytes = Encoding.ASCII.GetBytes(JsonConvert.SerializeObject(chat));
+            other.Send(chatBytes, chatBytes.Length, "127.0.0.1", RemoteSettings.serverPort);
+            IPEndPoint from = null;
+            other.Receive(ref from);
+        }
+
         [Fact]
         public void TheRoomListIsEmptyOnAFreshServer()
         {
@@ -89,6 +129,43 @@ namespace Client.Tests
         }
 
         [Fact]
+        public void AChatHoldingTheWordResonseIsShownWhileTheRoomListIsAwaited()
+        {
+            uint id = CreateAndJoinRoom();
+            using (var other = JoinAsBob(id))
+            {
+                ChatAsBob(other, id, "Resonse");
+
+                var rooms = Program.client.FetchAllRooms();
+
+                Assert.Equal(id, Assert.Single(rooms).id);
+            }
+        }
+
+        [Fact]
+        public void TheListenerPassesOverAnAnswerThatNobodyAwaits()
+        {
+            uint id = CreateAndJoinRoom();
+            var output = new StringWriter();
+            Console.SetOut(output);
+            new Thread(Requester.Instance.StartListening) { IsBackground = true }.Start();
+            using (var other = JoinAsBob(id))
+            {
+                Requester.Instance.SendRequest(new CommandingPackage()
+                {
+                    Command = RequestCommands.Fetch_rooms,
+                    requesterUser = ClientUser.Instance.GetUserData()
+                }, false);
+                ChatAsBob(other, id, "still here");
+
+                for (int i = 0; i < 50 && !output.ToString().Contains("still here"); i++)
+                    Thread.Sleep(100);
+                Requester.Instance.StopListening();
+                Assert.Contains("\"Bob\": still here", output.ToString());
+            }
+        }
+
+        [Fact]
         public void JoiningAnUnknownRoomIsRefusedWithAMessage()
         {
             RespondingPackage answer = RoomRequestHandler.Instance.ConnectToRoom(7);
@@ -101,19 +178,9 @@ namespace Client.Tests
         public void AChatLineReachesAnotherUserInTheRoom()
         {
             uint id = CreateAndJoinRoom();
-            using (var other = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0)))
+            using (var other = JoinAsBob(id))
             {
-                other.Client.ReceiveTimeout = 5000;
-                var join = new CommandingPackage()
-                {
-                    Command = RequestCommands.Connect_To_Room,
-                    requesterUser = new User() { displayName = "Bob" }
-                };
-                join.Parameters.Add(ParameterKeyNames.ID, id);
-                byte[] joinBytes = Encoding.ASCII.GetBytes(JsonConvert.SerializeObject(join));
-                other.Send(joinBytes, joinBytes.Length, "127.0.0.1", RemoteSettings.serverPort);
                 IPEndPoint from = null;
-                Assert.Equal(RespondingStatuses.Successful, JsonConvert.DeserializeObject<RespondingPackage>(Encoding.ASCII.GetString(other.Receive(ref from))).Resonse);
 
                 // Sent as PostChat sends it.
                 var chat = new CommandingPackage()
@@ -146,6 +213,20 @@ namespace Client.Tests
             RespondingPackage again = RoomRequestHandler.Instance.DisconnectFromRoom();
             Assert.Equal(RespondingStatuses.UnSuccessful, again.Resonse);
             Assert.Contains("does not have a room id set", again.Parameters[ParameterKeyNames.Error_Message].ToString());
+        }
+
+        [Fact]
+        public void LeavingSucceedsWhileAnotherUsersChatArrives()
+        {
+            uint id = CreateAndJoinRoom();
+            using (var other = JoinAsBob(id))
+            {
+                ChatAsBob(other, id, "bye");
+
+                RespondingPackage left = RoomRequestHandler.Instance.DisconnectFromRoom();
+
+                Assert.Equal(RespondingStatuses.Successful, left.Resonse);
+            }
         }
     }
 }

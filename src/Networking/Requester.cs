@@ -86,23 +86,24 @@ namespace Client.Networking
             }
             // TrimEnd drops the zero padding of the fixed buffer before JSON parsing.
             var packageProcessString = Encoding.ASCII.GetString(receiveBytes).TrimEnd('\0'); //As we know receiveBytes is binary type, we make it to a string
-            // The type is told by searching for the field name "Resonse" in the JSON, so a chat
-            // message holding that word also matches.
-            if (packageProcessString.Contains("Resonse")) //If the message is of type "Respones" we process it as such.
+            // The type is told by searching for the field name "Resonse" in the JSON; with its quotes
+            // and colon, as a quote inside a string value is always escaped, chat text can't match.
+            if (packageProcessString.Contains("\"Resonse\":")) //If the message is of type "Respones" we process it as such.
             {
                 m_connection.Receive(receiveBytes, SocketFlags.None);
                 var returnValuePackage = JsonConvert.DeserializeObject<RespondingPackage>(packageProcessString);
                 return returnValuePackage;
             }
-            else if (packageProcessString.Contains("Command")) //If the message is of type "Commanding" we process it as such.
+            else if (packageProcessString.Contains("\"Command\":")) //If the message is of type "Commanding" we process it as such.
             {
                 m_connection.Receive(receiveBytes, SocketFlags.None); //read until there is an error or no more messages.
 
                 CommandingPackage commandingPackage = JsonConvert.DeserializeObject<CommandingPackage>(packageProcessString);
 
-                // A command that arrives while an answer is awaited is handled here and null is
-                // returned, so the caller gets no response.
+                // A command that arrives while an answer is awaited is handled here, and the wait
+                // goes on for the answer.
                 ServerCommandHandler.Instance.ProcessCommand(commandingPackage);
+                return WaitForResponse();
             }
             return null;
         }
@@ -166,9 +167,9 @@ namespace Client.Networking
 
                     var packageProcessString = Encoding.ASCII.GetString(receiveBytes).TrimEnd('\0');
 
-                    // Datagrams from the server that are not commands are only peeked, left queued
-                    // for WaitForResponse.
-                    if (packageProcessString.Contains("Command"))
+                    // Datagrams from the server that are not commands are read and dropped: while the
+                    // listener runs, no answer is awaited.
+                    if (packageProcessString.Contains("\"Command\":"))
                     {
                         //We're now listening for CommandingPackages comming in.
                         m_connection.ReceiveFrom(receiveBytes, SocketFlags.None, ref remoteEndPoint);
@@ -176,6 +177,8 @@ namespace Client.Networking
                         //Send the command into the command-handler
                         ServerCommandHandler.Instance.ProcessCommand(commandingPackage);
                     }
+                    else
+                        m_connection.ReceiveFrom(receiveBytes, SocketFlags.None, ref remoteEndPoint);
                 }
             }
             catch (SocketException ex)

@@ -151,9 +151,9 @@ namespace Client.Networking.Handlers
                     requesterUser = ClientUser.Instance.GetUserData(),
                 };
                 packageRoomExit.Parameters.Add(ParameterKeyNames.Chatting_Message, "Has disconnected... o/");
-                // Uses the default wantAnswer of true, so this waits and reads one datagram before
-                // the disconnect request is sent.
-                Requester.Instance.SendRequest(packageRoomExit);
+                // No answer is awaited, as with any chat line; its relayed copy is handled while the
+                // disconnect answer is awaited.
+                Requester.Instance.SendRequest(packageRoomExit, false);
 
                 //Remove the users connection to the room on server
                 var package = new CommandingPackage()
