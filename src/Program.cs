@@ -153,6 +153,9 @@ namespace Client
         {
             ConsoleColor oldColor = System.Console.ForegroundColor;
             var fetchedRooms = FetchAllRooms();
+            // As in JoinRoomSequence, a null list shows no prompt and returns.
+            if (fetchedRooms == null)
+                return;
             Console.Clear();
             Console.WriteLine("Rooms that are currently open:");
             foreach (var room in fetchedRooms)
@@ -202,6 +205,8 @@ namespace Client
                     // Fetches once more just before joining, so a room that closed while the user
                     // was typing is reported instead of joined.
                     var newRooms = FetchAllRooms();
+                    if (newRooms == null)
+                        return;
                     if (newRooms.Contains(newRooms.Find(r => r.id == inputId)))
                     {
                         JoinRoom(inputId);

@@ -40,7 +40,7 @@ namespace Client.Networking
 
             private set
             {
-                Instance = value;
+                instance = value;
             }
         }
 
