@@ -244,7 +244,7 @@ namespace Client
         private void JoinRoom(uint id)
         {
             Console.Clear();
-            Console.WriteLine(String.Format("Joining room #{0}...", id) + "");
+            Console.WriteLine(String.Format("Joining room #{0}...", id));
             SetLastMessageLineBottom(GetLastMessageLineBottom() + 1);
 
             RespondingPackage debugPackageAnswer = Networking.Handlers.RoomRequestHandler.Instance.ConnectToRoom(id);
@@ -462,7 +462,7 @@ namespace Client
             ClientUser.Instance.InitializeUser();
 
             client.JoinRoomSequence();
-            Console.WriteLine("Closing..." + "");
+            Console.WriteLine("Closing...");
             Console.ReadKey();
         }
     }

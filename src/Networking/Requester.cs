@@ -91,8 +91,7 @@ namespace Client.Networking
             if (packageProcessString.Contains("\"Resonse\":")) //If the message is of type "Respones" we process it as such.
             {
                 m_connection.Receive(receiveBytes, SocketFlags.None);
-                var returnValuePackage = JsonConvert.DeserializeObject<RespondingPackage>(packageProcessString);
-                return returnValuePackage;
+                return JsonConvert.DeserializeObject<RespondingPackage>(packageProcessString);
             }
             else if (packageProcessString.Contains("\"Command\":")) //If the message is of type "Commanding" we process it as such.
             {

@@ -29,11 +29,9 @@ namespace Client.Networking.Handlers
             var columns = outputString.Split('\n');
 
             //Insert the recieved chatmessage lines too, + their line wraps
-            int newBottom = 0;
-
             // One line per '\n' part, plus one for each full buffer width a part exceeds; e.g. 250
             // chars at width 120 adds 2.
-            newBottom = columns.Length;
+            int newBottom = columns.Length;
 
             //Insert a size for when the chatmessage wraps around
             for (int i = 0; i < columns.Length; i++)
