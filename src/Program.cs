@@ -247,12 +247,12 @@ namespace Client
             Console.WriteLine(String.Format("Joining room #{0}...", id));
             SetLastMessageLineBottom(GetLastMessageLineBottom() + 1);
 
-            RespondingPackage debugPackageAnswer = Networking.Handlers.RoomRequestHandler.Instance.ConnectToRoom(id);
-            if (debugPackageAnswer.Resonse == RespondingStatuses.Successful)
+            RespondingPackage connectResponse = Networking.Handlers.RoomRequestHandler.Instance.ConnectToRoom(id);
+            if (connectResponse.Resonse == RespondingStatuses.Successful)
             {
                 // The room id is taken from the server's answer, not from the requested id.
-                ClientUser.Instance.GetUserData().currentRoom = uint.Parse(debugPackageAnswer.Parameters[ParameterKeyNames.ID].ToString());
-                Console.WriteLine("You have successfully joined room #" + debugPackageAnswer.Parameters[ParameterKeyNames.ID]);
+                ClientUser.Instance.GetUserData().currentRoom = uint.Parse(connectResponse.Parameters[ParameterKeyNames.ID].ToString());
+                Console.WriteLine("You have successfully joined room #" + connectResponse.Parameters[ParameterKeyNames.ID]);
                 SetLastMessageLineBottom(GetLastMessageLineBottom() + 1);
 
                 // Sent before InRoomChat starts the listener, so this announcement goes out with

@@ -26,25 +26,25 @@ namespace Client.Networking.Handlers
 
 
             //Get the lines for the current message
-            var columns = outputString.Split('\n');
+            var lines = outputString.Split('\n');
 
             //Insert the recieved chatmessage lines too, + their line wraps
             // One line per '\n' part, plus one for each full buffer width a part exceeds; e.g. 250
             // chars at width 120 adds 2.
-            int newBottom = columns.Length;
+            int newBottom = lines.Length;
 
             //Insert a size for when the chatmessage wraps around
-            for (int i = 0; i < columns.Length; i++)
+            for (int i = 0; i < lines.Length; i++)
             {
-                int wrapsThisColumn = 0;
-                int length = columns[i].Length;
+                int wrapsThisLine = 0;
+                int length = lines[i].Length;
                 // Without a console Mono reports a zero width, and nothing wraps.
                 while (Console.BufferWidth > 0 && length > Console.BufferWidth)
                 {
                     length -= Console.BufferWidth;
-                    wrapsThisColumn++;
+                    wrapsThisLine++;
                 }
-                newBottom += wrapsThisColumn;
+                newBottom += wrapsThisLine;
             }
 
 
